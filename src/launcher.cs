@@ -62,7 +62,8 @@ namespace DalsaDex
 
     class MainForm : Form
     {
-        const string BaseUrl = "https://game.example/patch/";
+        // LAUNCHER_PATCH_URL, when set, points the launcher at another patch server.
+        static string BaseUrl { get { return Environment.GetEnvironmentVariable("LAUNCHER_PATCH_URL") ?? "https://game.example/patch/"; } }
         const string PortalUrl = "https://game.example/";
         const string CacheName = "launcher.cache";
 
