@@ -599,7 +599,7 @@ namespace DalsaDex
             CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "4Story.lnk"), exe, dir);
             // The location pointer always lives in the default folder, whichever folder was
             // chosen, so KnownInstall can find a custom install.
-            try { File.WriteAllText(Path.Combine(DefaultInstallDir(), ".4story-location"), dir); } catch { }
+            try { Directory.CreateDirectory(DefaultInstallDir()); File.WriteAllText(Path.Combine(DefaultInstallDir(), ".4story-location"), dir); } catch { }
             return dir;
         }
 
