@@ -50,9 +50,9 @@ namespace DalsaDex
                         // the whole update instead of skipping the line.
                         e.Size = long.Parse(p[1]);
                         e.Path = p[2];
-                        // A path containing ".." is dropped without any message, so it can never
-                        // be checked or downloaded.
-                        if (!e.Path.Contains("..")) m.Files.Add(e);   // niemals aus dem Spielordner raus
+                        // A path containing ".." or a rooted path is dropped without any message,
+                        // so it can never be checked or downloaded.
+                        if (!e.Path.Contains("..") && !Path.IsPathRooted(e.Path)) m.Files.Add(e);   // niemals aus dem Spielordner raus
                     }
                 }
             }

@@ -7,7 +7,7 @@ public class ManifestTests
     public void ParseReadsTheLinesThatEveryUpdateRestsOn()
     {
         var m = Manifest.Parse("version 1.2.3\r\nexe Game.exe\nargs /play  /x\n\n" +
-            "file AB12CD 1024 data/my map.pak\nfile ef34 7 ../evil.dll\nfile 99 12\n");
+            "file AB12CD 1024 data/my map.pak\nfile ef34 7 ../evil.dll\nfile ef34 7 /evil.dll\nfile 99 12\n");
         Assert.Equal("1.2.3", m.Version);
         Assert.Equal("Game.exe", m.Exe);
         Assert.Equal("/play  /x", m.Args);
